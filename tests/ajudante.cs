@@ -41,9 +41,11 @@ namespace Prancheta.Notch.Testes {
             return d;
         }
 
-        // Regrava o arquivo de estado; o mtime muda mesmo dentro do mesmo segundo.
+        // Troca o arquivo de estado de uma vez, para os stand-ins nunca lerem um arquivo pela metade.
         public void Gravar(string estado) {
-            File.WriteAllText(Estado, estado);
+            string novo = Estado + ".novo";
+            File.WriteAllText(novo, estado);
+            File.Replace(novo, Estado, null);
         }
 
         public void Escrever(string linha) {
