@@ -24,7 +24,7 @@ namespace Prancheta.Notch
         public static readonly string[] CLASSES_DO_SHELL =
         {
             "Progman", "WorkerW", "Shell_TrayWnd", "Shell_SecondaryTrayWnd",
-            "Windows.UI.Core.CoreWindow", "MultitaskingViewFrame",
+            CLASSE_UWP, "MultitaskingViewFrame",
             "XamlExplorerHostIslandWindow", "ForegroundStaging",
             "TaskSwitcherWnd", "NotifyIconOverflowWindow"
         };
@@ -61,7 +61,6 @@ namespace Prancheta.Notch
         public static List<InfoJanela> Visiveis()
         {
             var lista = new List<InfoJanela>();
-            const int EWS_TOOLWINDOW = WS_EX_TOOLWINDOW;
 
             // Built on first need and at most once per call of Visiveis, even when several
             // store-app frames need it.
@@ -76,7 +75,7 @@ namespace Prancheta.Notch
                     if (!W.IsWindowVisible(h)) return true;
                     if (W.GetWindow(h, GW_OWNER) != IntPtr.Zero) return true; // janela pop-up
                     int estilo = W.GetWindowLong(h, GWL_EXSTYLE);
-                    if ((estilo & EWS_TOOLWINDOW) != 0) return true;          // janela de ferramenta
+                    if ((estilo & WS_EX_TOOLWINDOW) != 0) return true;        // janela de ferramenta
                     if (W.GetWindowTextLength(h) <= 0) return true;          // janela sem titulo
                     int cloaked;                                            // em outro desktop virtual, escondida pelo shell etc.
                     // The cloaked flag is trusted only when the DWM call succeeds; if the call
@@ -679,8 +678,7 @@ namespace Prancheta.Notch
             {
                 // The pid is read before the process is opened, so the process may already be
                 // gone; that case goes to the catch below.
-                var proc = Process.GetProcessById((int)pid);
-                using (proc)
+                using (var proc = Process.GetProcessById((int)pid))
                     return Programa.D("achou", true,
                              "processo", proc.ProcessName,
                              "titulo", proc.MainWindowTitle,
