@@ -196,7 +196,7 @@ namespace Prancheta.Notch {
         private static int Status(object sessao) {
             object info = WinRT.Chamar(sessao, tSessao, "GetPlaybackInfo");
             object s = info == null ? null : WinRT.Prop(info, tInfo, "PlaybackStatus");
-            return s == null ? 0 : System.Convert.ToInt32(s, CultureInfo.InvariantCulture);
+            return s == null ? 0 : Convert.ToInt32(s, CultureInfo.InvariantCulture);
         }
 
         // A sessão atual; na falta dela, a que está tocando; senão a primeira da lista.
@@ -243,7 +243,7 @@ namespace Prancheta.Notch {
                 try { app = WinRT.Prop(s, tSessao, "SourceAppUserModelId") as string; } catch (Exception) { }
                 object info = WinRT.Chamar(s, tSessao, "GetPlaybackInfo");
                 object st = info == null ? null : WinRT.Prop(info, tInfo, "PlaybackStatus");
-                int status = st == null ? 0 : System.Convert.ToInt32(st, CultureInfo.InvariantCulture);
+                int status = st == null ? 0 : Convert.ToInt32(st, CultureInfo.InvariantCulture);
                 object c = info == null ? null : WinRT.Prop(info, tInfo, "Controls");
                 // Three flags because players report play, pause or toggle separately; any of them
                 // makes play/pause usable.
@@ -290,7 +290,7 @@ namespace Prancheta.Notch {
             try { object r = Esperar(s, tSessao, metodo); feito = r is bool && (bool)r; }
             catch (Exception e) { Avisar(e); }
             // Dá um tempo curto para o aplicativo atualizar o estado antes de lê-lo de novo.
-            if (feito) System.Threading.Thread.Sleep(300);
+            if (feito) Thread.Sleep(300);
             // The reply is the fresh state after the command, so the caller does not need a second
             // request.
             Dictionary<string, object> r2 = Estado();

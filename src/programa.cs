@@ -138,7 +138,7 @@ namespace Prancheta.Notch {
             else if (v is bool) sb.Append((bool)v ? "true" : "false");
             else if (v is string) Texto(sb, (string)v);
             else if (v is double || v is float)
-                sb.Append(System.Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
+                sb.Append(Convert.ToDouble(v, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
             else if (v is IDictionary<string, object>) {
                 sb.Append('{');
                 bool primeiro = true;
@@ -159,7 +159,7 @@ namespace Prancheta.Notch {
                     Escrever(sb, o);
                 }
                 sb.Append(']');
-            } else sb.Append(System.Convert.ToString(v, CultureInfo.InvariantCulture));
+            } else sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
         }
 
         private static void Texto(StringBuilder sb, string s) {
